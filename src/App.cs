@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace CSharp_MoveSample
+{
+    /// <summary>
+    /// Interaktionslogik für "App.xaml"
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
