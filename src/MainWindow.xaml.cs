@@ -23,7 +23,7 @@ namespace CSharp_MoveSample
         /// Holds the raw SendInfoWord value from the most recent update. It is written from the
         /// register callback.
         /// </summary>
-        private uint LastStatusWord = 0;
+        private uint LastInfoWord = 0;
 
         #endregion
 
@@ -113,11 +113,7 @@ namespace CSharp_MoveSample
             {
                 // This update contains information about the positioning state:
                 case ComObjectType.SendInfoWord:
-                    // Despite its name, this variable holds the SendInfoWord register, not
-                    // SendStatusWord. Only SendInfoWord updates reach this assignment.
-                    uint StatusWord = register.GetValue<uint>();
-
-                    LastStatusWord = StatusWord;
+                    LastInfoWord = register.GetValue<uint>();
 
                     break;
             }
