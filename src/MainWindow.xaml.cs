@@ -307,9 +307,7 @@ namespace CSharp_MoveSample
 
             // Only memory 0 is started. Memory 1 runs only through the successor link set in
             // memory 0.
-            LogErrorCodes Result = await Controller.SendMovementCommandToControllerAsync(MovementMode.POSITIONING_MODE, 0, 0, 0, PositioningMode.POSORDER_WITH_POSITIONING, true);
-
-            return Result;
+            return await Controller.SendMovementCommandToControllerAsync(MovementMode.POSITIONING_MODE, 0, 0, 0, PositioningMode.POSORDER_WITH_POSITIONING, true);
         }
 
         /// <summary>
